@@ -48,7 +48,7 @@ namespace Evretix.Core
                 OnModifiedChanged();
         }
 
-        public override void Commit(string name)
+        public override void Commit(string name = null)
         {
             OnCommitting();
 

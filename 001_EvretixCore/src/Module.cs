@@ -245,7 +245,7 @@ namespace Evretix.Core
             });
             return entry;
         }
-        public Entry AddCell(string name, string masterSource, string customSource)
+        public Entry AddCell(string name, string masterSource, string customSource = null)
         {
             return this.Add(name, new Cell(this, masterSource, customSource));
         }

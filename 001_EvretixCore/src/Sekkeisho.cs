@@ -165,12 +165,12 @@ namespace Evretix.Core
 
         public IReadOnlyDictionary<long, Item> Items => items;
 
-        public static ValueTask<Sekkeisho> LoadAsync(Stream stream, CancellationToken cancellation)
+        public static ValueTask<Sekkeisho> LoadAsync(Stream stream, CancellationToken cancellation = default)
         {
             return MessagePackSerializer.DeserializeAsync<Sekkeisho>(stream, MessagePackSerializerOptions.Standard.WithResolver(Resolver.Instance), cancellation);
         }
 
-        public Task SaveAsync(Stream stream, CancellationToken cancellation)
+        public Task SaveAsync(Stream stream, CancellationToken cancellation = default)
         {
             return MessagePackSerializer.SerializeAsync(stream, this, MessagePackSerializerOptions.Standard.WithResolver(Resolver.Instance), cancellation);
         }

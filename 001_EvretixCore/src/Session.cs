@@ -41,7 +41,7 @@ namespace Evretix.Core
             recording = new Stack<Action>();
         }
 
-        public virtual void Commit(string message)
+        public virtual void Commit(string message = null)
         {
             AssertBegun();
 
