@@ -44,18 +44,26 @@ namespace Evretix.Core
             }
             set
             {
-                // Edits go through the host so they are recorded for undo; the undo replays the
-                // same lambda with the old source.
-                if (value != source)
-                    host.Modify(x =>
-                    {
-                        source = x;
-                        // Dropping the parsed expression forces a reparse of the new source on
-                        // next read.
-                        expression = null;
-                        Reset();
-                    }, source, value);
+                ModifySource(x => source = x, source, value);
             }
+        }
+
+        /// <summary>
+        /// Changes a source that Source reads.
+        /// </summary>
+        protected void ModifySource(Action<string?> set, string? old, string? @new)
+        {
+            // Edits go through the host so they are recorded for undo; the undo replays the same
+            // lambda with the old source.
+            if (@new != old)
+                host.Modify(x =>
+                {
+                    set(x);
+                    // Dropping the parsed expression forces a reparse of the new source on next
+                    // read.
+                    expression = null;
+                    Reset();
+                }, old, @new);
         }
 
         public void Reset()

@@ -22,7 +22,7 @@ namespace Evretix.Core
 
             public Cell(Module module, string masterSource, string customSource) : base(module, module, customSource, false)
             {
-                this.MasterSource = masterSource;
+                this.masterSource = masterSource;
             }
             private Cell(Module module, string masterSource, ref MessagePackReader reader) : this(module, masterSource, reader.ReadString())
             {
@@ -42,7 +42,12 @@ namespace Evretix.Core
             {
             }
 
-            public string MasterSource { get; internal set; }
+            private string masterSource;
+            public string MasterSource
+            {
+                get => this.masterSource;
+                internal set => this.ModifySource(x => { this.masterSource = x; }, this.masterSource, value);
+            }
             public string CustomSource => base.Source;
             /// <summary>
             /// A non-null custom source overrides the master, so Merge can refresh MasterSource
@@ -369,8 +374,8 @@ namespace Evretix.Core
             ["round"] = new Func<IReadOnlyList<object>, object>(xs =>
             {
                 if (xs.Count != 1) throw new ArgumentException();
-                // decimal.Round with no mode rounds half to even, so 2.5 gives 2 and 3.5 gives 4.
-                return decimal.Round((decimal)xs[0]);
+                // Halves round away from zero, so 2.5 gives 3 and -2.5 gives -3.
+                return decimal.Round((decimal)xs[0], MidpointRounding.AwayFromZero);
             }),
             ["truncate"] = new Func<IReadOnlyList<object>, object>(xs =>
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 namespace Evretix.Core
 {
@@ -190,10 +191,8 @@ namespace Evretix.Core
 
                 case Token.Double:
                     {
-                        // double.Parse and decimal.Parse use the current culture, so the '.'
-                        // written by the lexer may be rejected or misread under cultures whose
-                        // decimal separator is a comma.
-                        var d = double.Parse(lexer.Value);
+                        // The lexer writes '.' as the decimal separator in every culture.
+                        var d = double.Parse(lexer.Value, CultureInfo.InvariantCulture);
 
                         lexer.Next();
 
@@ -202,7 +201,7 @@ namespace Evretix.Core
 
                 case Token.Decimal:
                     {
-                        var d = decimal.Parse(lexer.Value);
+                        var d = decimal.Parse(lexer.Value, CultureInfo.InvariantCulture);
 
                         lexer.Next();
 

@@ -54,6 +54,7 @@ namespace Evretix.Core.Tests
         [InlineData("ceil(1.2) + floor(-1.2) + truncate(-1.7)", "-1")]
         [InlineData("atValidDigits(123456, 3, ceil)", "124000")]
         [InlineData("丸め.切り上げ(1234, -2) + 丸め.有効桁切り捨て(98765, 2)", "99300")]
+        [InlineData("丸め.四捨五入(2.5, 0) * 10 + 丸め.四捨五入(-2.5, 0) + 丸め.四捨五入(0.125, 2)", "27.13")]
         public void FormulasGiveTheLineAmountAndTheTotal(string formula, string expected)
         {
             var document = NewSekkeisho();
@@ -262,6 +263,60 @@ namespace Evretix.Core.Tests
             Assert.Equal(100m, daika.Amount.Used.Value);
             Assert.Equal(200m, daikaLine.Amount.Used.Value);
             Assert.Equal(1200m, document.Root.TotalAmount);
+        }
+
+        [Fact]
+        public void NumbersParseTheSameInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var document = NewSekkeisho();
+                Line line = null;
+                Edit(document, () => line = AddLine(document.Root, "項目", "1.5", "2"));
+                Assert.Equal(3m, line.Amount.Used.Value);
+
+                Edit(document, () => line.Amount.Custom.Source = "1.5f * 2f");
+                Assert.Equal(3d, line.Amount.Used.Value);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void MergingADaikaChangesItsVariablesLikeAnEdit()
+        {
+            var master = NewSekkeisho();
+            Daika other = null;
+            Edit(master, () =>
+            {
+                other = new Daika(master);
+                other.Module.AddCell("x", "2");
+            });
+            var document = NewSekkeisho();
+            Daika daika = null;
+            Line line = null;
+            Edit(document, () =>
+            {
+                daika = new Daika(document);
+                daika.Module.AddCell("x", "1");
+                line = AddLine(daika, "労務", "100", "x");
+                document.Root.AddLine(0).Item = daika;
+            });
+            var x = (Cell)daika.Module.Find("x").Value;
+
+            Edit(document, () => daika.Merge(other));
+            Assert.Equal("2", x.Source);
+            Assert.Equal(2m, x.Value);
+            Assert.Equal(200m, line.Amount.Used.Value);
+
+            document.Undo();
+            Assert.Equal("1", x.Source);
+            Assert.Equal(1m, x.Value);
+            Assert.Equal(100m, line.Amount.Used.Value);
         }
 
         private static string Describe(Hyo hyo) =>
