@@ -139,6 +139,27 @@ namespace Evretix.Blazor.Tests
         }
 
         [Fact]
+        public void InsertsBeforeTheSelectedLineWhenLinesAreHidden()
+        {
+            var document = NewDocument(document =>
+            {
+                AddLine(document.Root, "a", "1", "1");
+                AddLine(document.Root, "zero", "1", "0");
+                AddLine(document.Root, "b", "1", "1");
+            });
+            var cut = RenderView(document);
+
+            LineCell(cut, 1, 1).PointerDown();
+            Button(cut, "新しい項目を挿入").Click();
+            Assert.Equal("a zero 新しい項目 b", string.Join(" ", document.Root.Lines.Select(x => x.Description.Used.Value)));
+            Assert.Equal("true", LineCell(cut, 1, 1).GetAttribute("data-current"));
+
+            cut.Find("tfoot > tr").PointerDown();
+            Button(cut, "新しい項目を挿入").Click();
+            Assert.Equal("新しい項目", document.Root.Lines[^1].Description.Used.Value);
+        }
+
+        [Fact]
         public void MovesALineUpAndDown()
         {
             var document = ThreeLines();
@@ -167,6 +188,27 @@ namespace Evretix.Blazor.Tests
             Assert.Equal(2, Rows(cut).Count);
             Assert.Equal("b", LineCell(cut, 0, 1).TextContent.Trim());
             Assert.Equal("23", Total(cut));
+        }
+
+        [Fact]
+        public void DeletingTheLastLineSelectsTheTotal()
+        {
+            var cut = RenderView(ThreeLines());
+
+            LineCell(cut, 2, 1).PointerDown();
+            Button(cut, "行を削除").Click();
+
+            Assert.Equal("true", cut.Find("tfoot td[data-current]").GetAttribute("data-current"));
+            Assert.True(Button(cut, "セルを編集").HasAttribute("disabled"));
+        }
+
+        [Fact]
+        public void ShowsTheSignOfValuesBetweenMinusOneAndZero()
+        {
+            var cut = RenderView(NewDocument(document => AddLine(document.Root, "値引", "-0.5", "1")));
+
+            Assert.Equal("-0.5", LineCell(cut, 0, 4).TextContent.Trim());
+            Assert.Equal("-0.5", Total(cut));
         }
 
         [Fact]

@@ -671,7 +671,7 @@ namespace Evretix.Blazor.Shared
                 if (value is decimal d)
                 {
                     var integral = decimal.Truncate(d);
-                    Integral = integral.ToString("#,0");
+                    Integral = (d < 0 ? "-" : "") + Math.Abs(integral).ToString("#,0");
                     Fractional = Math.Abs(d - integral).ToString(".###");
                 }
                 else
@@ -1191,8 +1191,10 @@ namespace Evretix.Blazor.Shared
         {
             Edit(() =>
             {
-                // A header selection has row -1, so it is clamped to insert at the top.
-                var line = hyo.AddLine(Math.Max(row, 0));
+                // The new line goes just before the selected one, converted from rows to
+                // hyo.Lines; a header selection (row -1) inserts at the top, the total row at the
+                // end.
+                var line = hyo.AddLine(row < 0 ? 0 : hyo.Lines.TakeWhile(x => x != rows.ElementAtOrDefault(row)?.Line).Count());
                 action(line);
                 // Quantity 1 keeps the new line visible under the filter that hides lines with no
                 // positive quantity.
@@ -1232,8 +1234,8 @@ namespace Evretix.Blazor.Shared
             {
                 rows[row].Line.Remove();
                 // After the last line is deleted, the selection moves to the total row, which now
-                // sits at the same index.
-                if (row >= rows.Count)
+                // sits at the same index; rows still holds the deleted line here.
+                if (row >= rows.Count - 1)
                     column = columnTotalAmount;
             }, "行を削除");
         }
