@@ -81,6 +81,9 @@ namespace Evretix.Core
 
             for (var i = 0; i < c2; i++)
                 lines.Add(new Line(this, ref reader, queue));
+
+            // The last line ID is not stored; new lines continue after the highest loaded one.
+            lastLineID = lines.Count > 0 ? lines.Max(x => x.id) : 0;
         }
 
         internal Hyo(Sekkeisho document, ref MessagePackReader reader, Action<Action> queue) : this(document, ref reader, queue, reader.ReadArrayHeader()) { }

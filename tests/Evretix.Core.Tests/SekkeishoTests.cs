@@ -319,6 +319,37 @@ namespace Evretix.Core.Tests
             Assert.Equal(100m, line.Amount.Used.Value);
         }
 
+        [Fact]
+        public async Task LinesAddedAfterALoadMergeAgain()
+        {
+            static async Task<Sekkeisho> Reload(Sekkeisho document)
+            {
+                using var stream = new MemoryStream();
+                await document.SaveAsync(stream);
+                stream.Position = 0;
+                return await Sekkeisho.LoadAsync(stream);
+            }
+
+            var master = NewSekkeisho();
+            Edit(master, () =>
+            {
+                var other = new Daika(master);
+                AddLine(other, "労務", "100", "1");
+                master.Root.AddLine(0).Item = other;
+            });
+            master = await Reload(master);
+            Edit(master, () => AddLine((Daika)master.Root.Lines[0].Item, "燃料", "10", "1"));
+            master = await Reload(master);
+            var document = NewSekkeisho();
+            Daika daika = null;
+            Edit(document, () => document.Root.AddLine(0).Item = daika = new Daika(document));
+
+            Edit(document, () => daika.Merge(master.Root.Lines[0].Item));
+            Edit(document, () => daika.Merge(master.Root.Lines[0].Item));
+            Assert.Equal(new[] { "労務", "燃料" }, daika.Lines.Select(x => x.Description.Used.Value));
+            Assert.Equal(110m, daika.TotalAmount);
+        }
+
         private static string Describe(Hyo hyo) =>
             $"{hyo.GetType().Name} {hyo.Description.Used.Value} {hyo.Amount.Used.Value} [{string.Join(", ", hyo.Module.Entries.Select(e => e.Name + "=" + ((Cell)e.Value).Source))}]" +
             string.Concat(hyo.Lines.Select(x => $" ({x.Description.Used.Value} {x.Quantity.Used.Source} {x.Amount.Used.Value}{(x.Item is Hyo item ? " " + Describe(item) : "")})"));
