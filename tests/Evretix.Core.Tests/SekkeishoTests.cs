@@ -44,6 +44,14 @@ namespace Evretix.Core.Tests
             return line;
         }
 
+        internal static async Task<Sekkeisho> Reload(Sekkeisho document)
+        {
+            using var stream = new MemoryStream();
+            await document.SaveAsync(stream);
+            stream.Position = 0;
+            return await Sekkeisho.LoadAsync(stream);
+        }
+
         [Theory]
         [InlineData("1 + 2 * 3 - 4 / 2", "5")]
         [InlineData("2 ^ 3 ^ 2 + .5", "512.5")]
@@ -322,14 +330,6 @@ namespace Evretix.Core.Tests
         [Fact]
         public async Task LinesAddedAfterALoadMergeAgain()
         {
-            static async Task<Sekkeisho> Reload(Sekkeisho document)
-            {
-                using var stream = new MemoryStream();
-                await document.SaveAsync(stream);
-                stream.Position = 0;
-                return await Sekkeisho.LoadAsync(stream);
-            }
-
             var master = NewSekkeisho();
             Edit(master, () =>
             {
@@ -372,10 +372,7 @@ namespace Evretix.Core.Tests
                 AddLine(document.Root, "材料", "50", "2").Description.Custom.Source = "材料 b";
             });
 
-            using var stream = new MemoryStream();
-            await document.SaveAsync(stream);
-            stream.Position = 0;
-            var loaded = await Sekkeisho.LoadAsync(stream);
+            var loaded = await Reload(document);
 
             Assert.Equal(460m, loaded.Root.TotalAmount);
             Assert.Equal(Describe(document.Root), Describe(loaded.Root));
