@@ -71,11 +71,18 @@ namespace Evretix.Core
                 this.Module.Modify(() =>
                 {
                     // Detaches a sub-module's handlers so a removed child no longer raises events
-                    // on this module.
+                    // on this module; undoing the removal attaches them again.
                     if (this.Value is Module module)
                     {
-                        module.Modified -= this.Module.OnModified;
-                        module.Invalidated -= this.Module.OnInvalidated;
+                        Utilities.Modify(this.Module.session, attached =>
+                        {
+                            module.Modified -= this.Module.OnModified;
+                            module.Invalidated -= this.Module.OnInvalidated;
+                            if (attached)
+                            {
+                                this.Module.Attach(module);
+                            }
+                        }, true, false);
                     }
                     // Unnamed entries are never put in name2entry, so only named ones are removed
                     // from it.
@@ -98,12 +105,8 @@ namespace Evretix.Core
                         this.Module.Modify(() =>
                         {
                             Utilities.RemoveAt(this.Module.session, this.Module.entries, index);
-                            // After the removal every later entry shifts down one, so a target
-                            // past the old slot is decremented; moving index 1 to 4 inserts at 3.
-                            if (value > index)
-                            {
-                                value--;
-                            }
+                            // Inserting at value after the removal leaves the entry at value, so
+                            // Index reads back what was set; moving index 1 to 4 inserts at 4.
                             Utilities.Insert(this.Module.session, this.Module.entries, value, this);
                         });
                     }

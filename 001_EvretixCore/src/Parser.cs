@@ -119,8 +119,7 @@ namespace Evretix.Core
                                         case Token.Comma:
                                             // Parameters are numbered 0, 1, 2 in the order
                                             // written, so "(a, b, c)" maps c to 2. A repeated name
-                                            // makes Dictionary.Add throw ArgumentException rather
-                                            // than a parser Error.
+                                            // is a parser Error at that name.
                                             var arguments = new Dictionary<string, int> { { name, 0 } };
 
                                             do
@@ -132,7 +131,10 @@ namespace Evretix.Core
                                                     throw new Error("expected identifier", lexer.At);
                                                 }
 
-                                                arguments.Add(lexer.Value, arguments.Count);
+                                                if (!arguments.TryAdd(lexer.Value, arguments.Count))
+                                                {
+                                                    throw new Error("duplicate parameter", lexer.At);
+                                                }
 
                                                 lexer.Next();
                                             }

@@ -59,8 +59,14 @@ namespace Evretix.Core
             // and is then dropped, so a cancelled step leaves no history.
             var entry = new Entry(null, recording);
             recording = new Stack<Action>();
-            entry.Execute();
-            recording = null;
+            try
+            {
+                entry.Execute();
+            }
+            finally
+            {
+                recording = null;
+            }
         }
 
         /// <summary>
@@ -72,12 +78,18 @@ namespace Evretix.Core
         {
             Begin();
 
-            var count = undos.Count - 1;
-            var entry = undos[count];
-            undos.RemoveAt(count);
-            entry.Execute();
-            redos.Add(new Entry(entry.Message, recording));
-            recording = null;
+            try
+            {
+                var count = undos.Count - 1;
+                var entry = undos[count];
+                undos.RemoveAt(count);
+                entry.Execute();
+                redos.Add(new Entry(entry.Message, recording));
+            }
+            finally
+            {
+                recording = null;
+            }
         }
 
         /// <summary>
@@ -88,12 +100,18 @@ namespace Evretix.Core
         {
             Begin();
 
-            var count = redos.Count - 1;
-            var entry = redos[count];
-            redos.RemoveAt(count);
-            entry.Execute();
-            undos.Add(new Entry(entry.Message, recording));
-            recording = null;
+            try
+            {
+                var count = redos.Count - 1;
+                var entry = redos[count];
+                redos.RemoveAt(count);
+                entry.Execute();
+                undos.Add(new Entry(entry.Message, recording));
+            }
+            finally
+            {
+                recording = null;
+            }
         }
 
         public virtual void Clear()

@@ -203,10 +203,26 @@ namespace Evretix.Core.Tests
 
             Edit(document, () => y.Index = 0);
             Assert.Equal(new[] { "y", "withDisplace", "丸め" }, document.Module.Entries.Select(e => e.Name));
+            Edit(document, () => y.Index = 2);
+            Assert.Equal(new[] { "withDisplace", "丸め", "y" }, document.Module.Entries.Select(e => e.Name));
 
             Edit(document, () => x.Remove());
             Assert.Empty(document.Root.Module.Entries);
             Assert.Null(document.Root.Module.Find("a"));
+
+            // A table variable whose removal is undone feeds its lines again.
+            Module.Entry table = null;
+            Edit(document, () =>
+            {
+                table = document.Root.Module.AddModule("t");
+                ((Module)table.Value).AddCell("v", "1");
+                line.UnitAmount.Custom.Source = "t.v";
+            });
+            Edit(document, () => table.Remove());
+            document.Undo();
+            Assert.Equal(1m, line.Amount.Used.Value);
+            Edit(document, () => ((Cell)((Module)table.Value).Find("v").Value).Source = "5");
+            Assert.Equal(5m, line.Amount.Used.Value);
         }
 
         [Fact]

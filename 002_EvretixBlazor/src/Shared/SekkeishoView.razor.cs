@@ -1273,7 +1273,7 @@ namespace Evretix.Blazor.Shared
         }
 
         private void MoveUpVariables() => MoveVariables(-1, "上");
-        private void MoveDownVariables() => MoveVariables(+2, "下");
+        private void MoveDownVariables() => MoveVariables(+1, "下");
 
         private void DeleteVariables()
         {
