@@ -105,7 +105,7 @@ namespace Evretix.Blazor.Tests
         }
 
         [Fact]
-        public void TheNewDocumentButtonStartsAgain()
+        public async Task TheNewDocumentButtonStartsAgain()
         {
             var cut = Render<Index>();
             cut.FindAll("button").Single(x => x.TextContent == "サンプル").Click();
@@ -115,6 +115,14 @@ namespace Evretix.Blazor.Tests
 
             Assert.Empty(Document(cut).Root.Lines);
             Assert.Equal("新しい設計書", Name(cut));
+
+            // The page left behind no longer answers navigation, and its view lets go of the document.
+            var view = cut.FindComponent<SekkeishoView>().Instance;
+            await DisposeComponentsAsync();
+            var queries = gapi.Invocations["parseState"].Count;
+            Services.GetRequiredService<NavigationManager>().NavigateTo("");
+            Assert.Equal(queries, gapi.Invocations["parseState"].Count);
+            Assert.Null(view.Document);
         }
 
         [Fact]

@@ -349,6 +349,8 @@ namespace Evretix.Blazor.Pages
 
         async ValueTask IAsyncDisposable.DisposeAsync()
         {
+            // The renderer calls only this disposal when a component has both.
+            Dispose();
             await helpers.DisposeAsync();
             await gapi.DisposeAsync();
         }

@@ -982,8 +982,8 @@ namespace Evretix.Blazor.Shared
             var quantityFraction = 0;
             var itemAmountFraction = 0;
             // The amount column also holds the total and the per-unit price, so its fraction width
-            // starts from the total's width.
-            var amountFraction = totalAmount.Fractional.Length;
+            // starts from the wider of those two.
+            var amountFraction = Math.Max(totalAmount.Fractional.Length, unitAmount?.Fractional.Length ?? 0);
             rows = hyo.Lines
                 .Where(IsVisible)
                 .Select(x =>
@@ -1062,6 +1062,8 @@ namespace Evretix.Blazor.Shared
 
         ValueTask IAsyncDisposable.DisposeAsync()
         {
+            // The renderer calls only this disposal when a component has both.
+            Dispose();
             return helpers.DisposeAsync();
         }
 
