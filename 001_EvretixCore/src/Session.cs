@@ -70,9 +70,9 @@ namespace Evretix.Core
         }
 
         /// <summary>
-        /// Throws if nothing is recorded yet (Begin) or the undo list is empty (index -1).
-        /// Executing the entry records its inverses, which become the redo entry under the same
-        /// message.
+        /// Throws if a step is already begun (Begin) or the undo list is empty (index -1); the step
+        /// that Undo begins is ended even when it throws. Executing the entry records its inverses,
+        /// which become the redo entry under the same message.
         /// </summary>
         public virtual void Undo()
         {
