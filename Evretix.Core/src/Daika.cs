@@ -31,7 +31,7 @@ namespace Evretix.Core
             Amount!.Master.Source = "@TA / @UQ";
         }
 
-        private Daika(Sekkeisho document, ref MessagePackReader reader, Action<Action> queue, int c) : base(document, ref reader, queue)
+        private Daika(Sekkeisho document, ref MessagePackReader reader, Action<Action> queue, int declaredCount) : base(document, ref reader, queue)
         {
             UnitQuantity = new OverridableCell(this, Module, ref reader);
         }

@@ -15,7 +15,7 @@ namespace Evretix.Core
             [FieldOffset(0)]
             public decimal Value;
             [FieldOffset(0)]
-            public int Bits0;
+            public int Flags;
 
             [FieldOffset(3)]
             public byte Sign;
@@ -76,7 +76,7 @@ namespace Evretix.Core
             var sign = that.Sign;
             var exponent = that.Exponent;
             // Clearing the flags word drops sign and scale, leaving the raw integer coefficient.
-            that.Bits0 = 0;
+            that.Flags = 0;
             var m = Magnitude(that.Value);
 
             if (m <= digits)
@@ -94,11 +94,11 @@ namespace Evretix.Core
             // otherwise by 10^-diff through a 10^28 value.
             var diff = exponent - m;
 
-            var that2 = diff >= 0
+            var factor = diff >= 0
                 ? new Union { Value = 1, Exponent = (byte)diff }
                 : new Union { Value = 100000000_0000000000_0000000000m, Exponent = (byte)(28 + diff) };
 
-            return that.Value * that2.Value;
+            return that.Value * factor.Value;
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Evretix.Core
             Amount = new OverridableCell(this, Module, "@TA", null);
         }
 
-        private Hyo(Sekkeisho document, ref MessagePackReader reader, Action<Action> queue, int c) : base(document, ref reader)
+        private Hyo(Sekkeisho document, ref MessagePackReader reader, Action<Action> queue, int declaredCount) : base(document, ref reader)
         {
             Module = new Module(Document, this, ref reader);
 
@@ -77,9 +77,9 @@ namespace Evretix.Core
 
             // Lines follow the two cells; their item references resolve later via the queue, once
             // all items exist.
-            var c2 = reader.ReadArrayHeader();
+            var count = reader.ReadArrayHeader();
 
-            for (var i = 0; i < c2; i++)
+            for (var i = 0; i < count; i++)
                 lines.Add(new Line(this, ref reader, queue));
 
             // The last line ID is not stored; new lines continue after the highest loaded one.
@@ -137,22 +137,22 @@ namespace Evretix.Core
                 throw new InvalidOperationException("causes circulation.");
 
             var parent = line.Parent;
-            var index2 = parent.lines.IndexOf(line);
+            var oldIndex = parent.lines.IndexOf(line);
 
             if (parent == this)
             {
                 // After taking the line out, later indices shift down by one.
-                if (index > index2)
+                if (index > oldIndex)
                     index--;
 
-                if (index == index2)
+                if (index == oldIndex)
                     return;
 
-                Utilities.RemoveAt(Document, parent.lines, index2);
+                Utilities.RemoveAt(Document, parent.lines, oldIndex);
             }
             else
             {
-                Utilities.RemoveAt(Document, parent.lines, index2);
+                Utilities.RemoveAt(Document, parent.lines, oldIndex);
                 // A line moving to another table gets a fresh ID and loses its master link.
                 Utilities.Modify(Document, x => (line.Parent, line.MasterID, line.id) = x, (parent, line.MasterID, line.id), (this, 0, NextLineID()));
 
@@ -170,12 +170,12 @@ namespace Evretix.Core
 
         public override void Merge(Item other)
         {
-            var other2 = (Hyo)other;
+            var otherHyo = (Hyo)other;
 
-            Module.Merge(other2.Module);
+            Module.Merge(otherHyo.Module);
 
-            Description.Master.Source = other2.Description.Used.Source;
-            Amount!.Master.Source = other2.Amount!.Used.Source;
+            Description.Master.Source = otherHyo.Description.Used.Source;
+            Amount!.Master.Source = otherHyo.Amount!.Used.Source;
 
             // Local lines keyed by the ID of the line they were merged from; lines created locally
             // have MasterID 0.
@@ -183,7 +183,7 @@ namespace Evretix.Core
 
             var i = 0;
 
-            foreach (var y in other2.lines)
+            foreach (var y in otherHyo.lines)
             {
                 if (ids.TryGetValue(y.id, out var x))
                 {

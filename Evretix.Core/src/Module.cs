@@ -126,20 +126,14 @@ namespace Evretix.Core
                     }
                     this.Module.Modify(() =>
                     {
+                        if (this.name.Length > 0)
                         {
-                            var name = this.name;
-                            if (name.Length > 0)
-                            {
-                                Utilities.Remove(this.Module.session, this.Module.name2entry, name, this);
-                            }
+                            Utilities.Remove(this.Module.session, this.Module.name2entry, this.name, this);
                         }
                         Utilities.Modify(this.Module.session, x => { this.name = x; }, this.name, value);
+                        if (this.name.Length > 0)
                         {
-                            var name = this.name;
-                            if (name.Length > 0)
-                            {
-                                Utilities.Add(this.Module.session, this.Module.name2entry, name, this);
-                            }
+                            Utilities.Add(this.Module.session, this.Module.name2entry, this.name, this);
                         }
                         this.Module.OnInvalidated();
                     });
@@ -196,7 +190,7 @@ namespace Evretix.Core
             {
                 // Each record is a three-element array of name, type name and value, matching
                 // Dump; the header count is read but not checked.
-                var declaredCount = reader.ReadArrayHeader();
+                reader.ReadArrayHeader();
                 var name = reader.ReadString();
                 Entry entry;
                 switch (reader.ReadString())

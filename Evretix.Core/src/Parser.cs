@@ -94,7 +94,7 @@ namespace Evretix.Core
 
                             case Token.Identifier:
                                 {
-                                    var at2 = lexer.At;
+                                    var nameAt = lexer.At;
                                     var name = lexer.Value;
 
                                     lexer.Next();
@@ -108,7 +108,7 @@ namespace Evretix.Core
 
                                             if (lexer.Token != Token.Arrow)
                                             {
-                                                return get(at2, name);
+                                                return get(nameAt, name);
                                             }
 
                                             return lambda(new Dictionary<string, int>
@@ -161,7 +161,7 @@ namespace Evretix.Core
                                                 // The chain is calls and members first, then all
                                                 // operators. This makes "(x + 1)" parse the same as
                                                 // any other grouped expression.
-                                                var target = ParseExpression(ParsePrimary(get(at2, name)));
+                                                var target = ParseExpression(ParsePrimary(get(nameAt, name)));
 
                                                 if (lexer.Token != Token.RightParen)
                                                 {

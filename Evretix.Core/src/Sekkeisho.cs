@@ -55,8 +55,8 @@ namespace Evretix.Core
 
         protected override void OnCommitting()
         {
-            // The reset registers itself with Record as well as resetting the module. This
-            // presumably lets undo and redo repeat the reset, but that depends on Record.
+            // The reset registers itself with Record as well as resetting the module, so undo and
+            // redo repeat the reset.
             void reset()
             {
                 Record(reset);
@@ -88,7 +88,7 @@ namespace Evretix.Core
             Module.Invalidated += Invalidate;
 
             // Root is created inside a transaction so that its creation is recorded. Reset then
-            // presumably drops that history, so a new document starts with nothing to undo.
+            // drops that history, so a new document starts with nothing to undo.
             Begin();
 
             Root = new Hyo(this);

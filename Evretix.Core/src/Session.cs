@@ -28,7 +28,7 @@ namespace Evretix.Core
 
         public IReadOnlyList<Entry> RedoEntries => redos;
 
-        public bool IsRecoding => recording != null;
+        public bool IsRecording => recording != null;
 
         /// <summary>
         /// Begin must be followed by exactly one Commit or Cancel before another Begin, Undo, Redo
@@ -80,9 +80,9 @@ namespace Evretix.Core
 
             try
             {
-                var count = undos.Count - 1;
-                var entry = undos[count];
-                undos.RemoveAt(count);
+                var last = undos.Count - 1;
+                var entry = undos[last];
+                undos.RemoveAt(last);
                 entry.Execute();
                 redos.Add(new Entry(entry.Message, recording));
             }
@@ -102,9 +102,9 @@ namespace Evretix.Core
 
             try
             {
-                var count = redos.Count - 1;
-                var entry = redos[count];
-                redos.RemoveAt(count);
+                var last = redos.Count - 1;
+                var entry = redos[last];
+                redos.RemoveAt(last);
                 entry.Execute();
                 undos.Add(new Entry(entry.Message, recording));
             }
