@@ -229,7 +229,7 @@ namespace Evretix.Blazor.Shared
                                 builder.AddAttribute(11, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, () => SetCurrent(null, 0, null)));
                                 builder.OpenElement(12, "div");
                                 {
-                                    builder.AddAttribute(13, "class", "container-fruid");
+                                    builder.AddAttribute(13, "class", "container-fluid");
                                     builder.OpenElement(14, "span");
                                     {
                                         builder.AddAttribute(15, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, EditCellCommitAsync));
@@ -759,7 +759,7 @@ namespace Evretix.Blazor.Shared
                                 builder.AddAttribute(18, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, (PointerEventArgs e) => SetCurrent(module, 0, module.Entries.Count > 0 ? columnVariableSource : null)));
                                 builder.OpenElement(19, "div");
                                 {
-                                    builder.AddAttribute(20, "class", "container-fruid");
+                                    builder.AddAttribute(20, "class", "container-fluid");
                                     builder.OpenElement(21, "div");
                                     {
                                         builder.AddAttribute(22, "class", "row align-items-center");
@@ -1221,9 +1221,9 @@ namespace Evretix.Blazor.Shared
                 // rows holds the visible rows only, so the line's position in the full list is
                 // counted again before moving it, and the selection is recomputed against the
                 // visible rows afterwards.
-                var row = rows[this.row].Line;
-                hyo.MoveLine(row, hyo.Lines.TakeWhile(x => x != row).Count() + delta);
-                this.row = hyo.Lines.TakeWhile(x => x != row).Count(IsVisible);
+                var line = rows[row].Line;
+                hyo.MoveLine(line, hyo.Lines.TakeWhile(x => x != line).Count() + delta);
+                row = hyo.Lines.TakeWhile(x => x != line).Count(IsVisible);
             }, "行を" + direction + "へ移動");
         }
 
